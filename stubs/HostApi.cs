@@ -1,6 +1,7 @@
 // Stand-in for the host agent's API (the agent that loads plugins), which can't be had here.
 // It holds only the types and members that the plugin calls, and does just enough to let it run.
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using Torritix.Client.Framework.Agent;
@@ -82,7 +83,7 @@ namespace Torritix.TrustedDevice.Common.Interfaces
     {
         bool InitializePlatinumUploadProvider(string apiKey, string secretKey, string endpointLocation);
         bool IsPlatinumProviderReady();
-        bool UploadTelemetryData(string tag, System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> complexData, bool sendHeartBeat);
+        bool UploadTelemetryData(string tag, List<KeyValuePair<string, string>> complexData, bool sendHeartBeat);
     }
 }
 

@@ -190,7 +190,8 @@ namespace Torritix.Pla.P1.MessageClient
             request.Headers.Add("X-Secret-Key", _secretKey);
             try
             {
-                (await _httpClient.SendAsync(request)).EnsureSuccessStatusCode();
+                using var response = await _httpClient.SendAsync(request);
+                response.EnsureSuccessStatusCode();
             }
             catch (HttpRequestException e) when (_configuration.UserProxy?.Proxy?.IsBypassed(request.RequestUri) == false)
             {
