@@ -17,7 +17,8 @@ namespace Torritix.TrustedDevice.Agent.Plugin.PlatinumUpload
         #region Private Variables
 
         /// <summary>
-        /// Null until InitializePlatinumUploadProvider succeeds and again after Dispose;
+        /// Null until InitializePlatinumUploadProvider succeeds, and again after Dispose or a
+        /// rebuild that fails;
         /// IsPlatinumProviderReady reads this field as the readiness flag.
         /// </summary>
         private Interfaces.IPlatinumProvider _platinumProvider;
@@ -194,6 +195,11 @@ namespace Torritix.TrustedDevice.Agent.Plugin.PlatinumUpload
                     // already inside its lock never sees a half-replaced provider.
                     lock (_uploadLock)
                     {
+                        // A previous provider is disposed first, which releases its client and
+                        // scheduled work, and also a queue client that both providers share.
+                        _platinumProvider?.Dispose();
+                        _platinumProvider = null;
+
                         // The lock object is passed by ref so the client's Restart locks on the
                         // same object as uploads do here.
                         _platinumProvider = new DataModel.PlatinumProvider(onBoarding, path, PluginInfo.PluginVersion, LogHelper, ref _uploadLock, _queueMessageClient);
@@ -205,7 +211,6 @@ namespace Torritix.TrustedDevice.Agent.Plugin.PlatinumUpload
 
                 LogHelper.LogTrace("InitializePlatinumUploadProvider - (end)");
 
-                // A previous provider is replaced without being disposed.
                 return _platinumProvider != null;
             });
         }
@@ -282,11 +287,15 @@ namespace Torritix.TrustedDevice.Agent.Plugin.PlatinumUpload
             {
                 if (disposing)
                 {
-                    // Dispose of managed resources here if Dispose
-                    if (_platinumProvider != null)
+                    // Dispose of managed resources here if Dispose; under the upload lock, so an
+                    // upload under way ends first.
+                    lock (_uploadLock)
                     {
-                        _platinumProvider.Dispose();
-                        _platinumProvider = null;
+                        if (_platinumProvider != null)
+                        {
+                            _platinumProvider.Dispose();
+                            _platinumProvider = null;
+                        }
                     }
                 }
 

@@ -9,6 +9,7 @@ using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Quartz.Impl;
 using Torritix.Client.Framework.Agent;
 using Torritix.TrustedDevice.Agent.Plugin.PlatinumUpload;
 using Torritix.TrustedDevice.Agent.Plugin.PlatinumUpload.DataModel;
@@ -86,10 +87,30 @@ namespace Tests
             public void Dispose() => _listener.Close();
         }
 
+        private static int RunningSchedulers()
+        {
+            return new StdSchedulerFactory().GetAllSchedulers().GetAwaiter().GetResult().Count;
+        }
+
         private class RecordingLog : ILogHelper
         {
             public ConcurrentQueue<string> Lines { get; } = new ConcurrentQueue<string>();
-            public void LogTrace(string message) => Lines.Enqueue(message);
+
+            /// <summary>A thread that traces this line waits there, once Held is set, until Release is set.</summary>
+            public string HoldAt;
+            public ManualResetEventSlim Held { get; } = new ManualResetEventSlim();
+            public ManualResetEventSlim Release { get; } = new ManualResetEventSlim();
+
+            public void LogTrace(string message)
+            {
+                Lines.Enqueue(message);
+                if (message == HoldAt)
+                {
+                    Held.Set();
+                    Release.Wait();
+                }
+            }
+
             public void LogDebug(string message) => Lines.Enqueue(message);
             public void LogInfo(string message) => Lines.Enqueue(message);
             public void LogWarning(string message) => Lines.Enqueue(message);
@@ -162,7 +183,7 @@ namespace Tests
         }
 
         [Fact]
-        public void InitializePlatinumUploadProvider_RefusesBlankKeysAndInvalidEndpoints()
+        public void InitializePlatinumUploadProvider_RefusesBlankKeysAndInvalidEndpointsAndReleasesAReplacedProvider()
         {
             var plugin = new PlatinumUploadPlugin(new HostAgent(_agentFolder), _log);
 
@@ -177,7 +198,13 @@ namespace Tests
             Assert.True(_log.Has("Invalid configuration"));
             Assert.False(plugin.IsPlatinumProviderReady());
 
+            var running = RunningSchedulers();
+            Assert.True(plugin.InitializePlatinumUploadProvider("api-key", "secret-key", _service.Address));
+            Assert.True(plugin.InitializePlatinumUploadProvider("api-key", "secret-key", _service.Address));
+            Assert.Equal(running + 1, RunningSchedulers());
+
             plugin.Dispose();
+            Assert.Equal(running, RunningSchedulers());
         }
 
         [Fact]
@@ -221,12 +248,20 @@ namespace Tests
         }
 
         [Fact]
-        public void Dispose_LeavesNoProviderToUploadThrough()
+        public void Dispose_WaitsForTheUploadUnderWayAndLeavesNoProviderToUploadThrough()
         {
-            var plugin = new PlatinumUploadPlugin(new HostAgent(_agentFolder));
+            var plugin = new PlatinumUploadPlugin(new HostAgent(_agentFolder), _log);
             Assert.True(plugin.InitializePlatinumUploadProvider("api-key", "secret-key", _service.Address));
 
-            plugin.Dispose();
+            _log.HoldAt = "UploadDataAsync - begin";
+            var upload = Task.Run(() => plugin.UploadTelemetryData("login", Values, true));
+            _log.Held.Wait();
+            var dispose = Task.Run(plugin.Dispose);
+            var disposedDuringUpload = dispose.Wait(1000);
+            _log.Release.Set();
+            Assert.False(disposedDuringUpload);
+            Assert.True(upload.Result);
+            dispose.Wait();
             Assert.False(plugin.IsPlatinumProviderReady());
             Assert.False(plugin.UploadTelemetryData("login", Values, true));
         }
