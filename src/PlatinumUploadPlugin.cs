@@ -35,13 +35,13 @@ namespace Torritix.TrustedDevice.Agent.Plugin.PlatinumUpload
         /// </summary>
         public PlatinumUploadPlugin(IAgent agent, Common.ILogHelper log, Interfaces.IQueueMessageClient queueMessageClient = null) : base(agent, new Guid(PluginId), log, PluginLogId)
         {
-            string pluginVerison;
+            string pluginVersion;
 
             try
             {
                 // A failure to read the file version is logged and rethrown, so the plugin is
                 // never built without version info.
-                pluginVerison = System.Diagnostics.FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
+                pluginVersion = System.Diagnostics.FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
             }
             catch (Exception e)
             {
@@ -53,7 +53,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.PlatinumUpload
             {
                 PluginName = PluginName,
                 PluginGuid = _pluginGuid,
-                PluginVersion = pluginVerison,
+                PluginVersion = pluginVersion,
                 PluginApiVersion = PluginVersion,
                 PluginDescription = Resources.PluginDescriptionPlatinumUpload,
                 PluginState = Resources.ManagerStateActive,
@@ -70,11 +70,11 @@ namespace Torritix.TrustedDevice.Agent.Plugin.PlatinumUpload
         /// <param name="agent">Agent aka DCA.</param>
         public PlatinumUploadPlugin(IAgent agent) : base(agent, new Guid(PluginId), null, PluginLogId)
         {
-            string pluginVerison;
+            string pluginVersion;
 
             try
             {
-                pluginVerison = System.Diagnostics.FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
+                pluginVersion = System.Diagnostics.FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
             }
             catch (Exception e)
             {
@@ -86,7 +86,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.PlatinumUpload
             {
                 PluginName = PluginName,
                 PluginGuid = _pluginGuid,
-                PluginVersion = pluginVerison,
+                PluginVersion = pluginVersion,
                 PluginApiVersion = PluginVersion,
                 PluginDescription = Resources.PluginDescriptionPlatinumUpload,
                 PluginState = Resources.ManagerStateActive,
