@@ -41,7 +41,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.PlatinumUpload
             {
                 // A failure to read the file version is logged and rethrown, so the plugin is
                 // never built without version info.
-                pluginVersion = System.Diagnostics.FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
+                pluginVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
             }
             catch (Exception e)
             {
@@ -74,7 +74,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.PlatinumUpload
 
             try
             {
-                pluginVersion = System.Diagnostics.FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
+                pluginVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
             }
             catch (Exception e)
             {
