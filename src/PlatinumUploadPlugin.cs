@@ -206,7 +206,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.PlatinumUpload
                     }
 
                     // Blocks until the ping completes, because the provider waits on the task.
-                    _platinumProvider.SendOneTimePingAsync();
+                    _platinumProvider.SendOneTimePing();
                 }
 
                 LogHelper.LogTrace("InitializePlatinumUploadProvider - (end)");
@@ -245,7 +245,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.PlatinumUpload
                     var platinumEvent = new DataModel.ComplexEvent(new DataModel.EventTag(tag), complexData);
                     // Runs synchronously while the lock is held, so concurrent uploads and a
                     // proxy-triggered Restart are serialized.
-                    _platinumProvider.UploadDataAsync(platinumEvent, sendHeartBeat);
+                    _platinumProvider.UploadData(platinumEvent, sendHeartBeat);
                     LogHelper.LogTrace("UploadTelemetryData - end");
                 }
 

@@ -253,7 +253,7 @@ namespace Tests
             var plugin = new PlatinumUploadPlugin(new HostAgent(_agentFolder), _log);
             Assert.True(plugin.InitializePlatinumUploadProvider("api-key", "secret-key", _service.Address));
 
-            _log.HoldAt = "UploadDataAsync - begin";
+            _log.HoldAt = "UploadData - begin";
             var upload = Task.Run(() => plugin.UploadTelemetryData("login", Values, true));
             _log.Held.Wait();
             var dispose = Task.Run(plugin.Dispose);

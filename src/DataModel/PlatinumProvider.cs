@@ -32,20 +32,20 @@ namespace Torritix.TrustedDevice.Agent.Plugin.PlatinumUpload.DataModel
             _client.Initialize(clientOnboarding, outputPath, applicationVersion, _logHelper, ref uploadLock, queueMessageClient);
         }
 
-        public void SendOneTimePingAsync()
+        public void SendOneTimePing()
         {
-            _logHelper.LogTrace("PlatinumProvider - SendOneTimePingAsync - (begin)");
+            _logHelper.LogTrace("PlatinumProvider - SendOneTimePing - (begin)");
             _client.OneTimePingAsync().Wait();
-            _logHelper.LogTrace("PlatinumProvider - SendOneTimePingAsync - (end)");
+            _logHelper.LogTrace("PlatinumProvider - SendOneTimePing - (end)");
         }
 
-        public void UploadDataAsync(Event @event, bool sendHeartBeat)
+        public void UploadData(Event @event, bool sendHeartBeat)
         {
-            _logHelper.LogTrace("UploadDataAsync - begin");
+            _logHelper.LogTrace("UploadData - begin");
             var platinumEvent = new PlatinumEvent(@event);
             // Blocking on the task means a failure surfaces as an AggregateException.
             UploadAsync(platinumEvent, sendHeartBeat).Wait();
-            _logHelper.LogTrace("UploadDataAsync - end");
+            _logHelper.LogTrace("UploadData - end");
         }
 
         internal async Task UploadAsync(PlatinumEvent platinumEvent, bool sendHeartBeat)
