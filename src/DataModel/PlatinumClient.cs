@@ -8,7 +8,6 @@ using Torritix.TrustedDevice.Common.Interfaces;
 using Quartz;
 using System;
 using System.Collections.Generic;
-using System.Net;
 using System.Threading.Tasks;
 
 namespace Torritix.TrustedDevice.Agent.Plugin.PlatinumUpload.DataModel
@@ -174,11 +173,9 @@ namespace Torritix.TrustedDevice.Agent.Plugin.PlatinumUpload.DataModel
 
         private ProxySettings GetProxy()
         {
-            IWebProxy proxy = _proxyHelper.GetProxy();
-
             return new ProxySettings
             {
-                Proxy = proxy
+                Proxy = _proxyHelper.GetProxy()
             };
         }
 
@@ -188,9 +185,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.PlatinumUpload.DataModel
         /// </summary>
         private void ResetClientProxy()
         {
-            ProxySettings newProxySettings = GetProxy();
-
-            _configuration.UserProxy = newProxySettings;
+            _configuration.UserProxy = GetProxy();
             ValidateConfiguration();
             Restart();
         }
